@@ -177,7 +177,7 @@ namespace NotRaces
         private static float AreaHit(Player p, FormDef form, AttackDef def, CreatureAttack ca, float mult)
         {
             Transform t = p.transform;
-            Vector3 c = def.Kind == AttackKind.Attack
+            Vector3 c = def.Kind == AttackKind.Melee
                 ? t.position + t.forward * def.Range + Vector3.up * 1.0f
                 : t.position + t.forward * def.Range + Vector3.up * 0.5f;
             int tier = def.ToolTier ? Progression.ToolTier(Progression.Bosses()) : 0;
@@ -240,9 +240,9 @@ namespace NotRaces
             }
             // Shake for leaps and other non-attack kinds, heavy pushes of 50 or more, or blunt
             // attacks that connected; leaps shake longer.
-            if (def.Kind != AttackKind.Attack || def.Push >= 50f || (anyHit && def.Blunt > 0f))
+            if (def.Kind != AttackKind.Melee || def.Push >= 50f || (anyHit && def.Blunt > 0f))
             {
-                try { if (GameCamera.instance != null) GameCamera.instance.AddShake(c, 20f, def.Kind == AttackKind.Attack ? 0.5f : 1.2f, false); } catch { }
+                try { if (GameCamera.instance != null) GameCamera.instance.AddShake(c, 20f, def.Kind == AttackKind.Melee ? 0.5f : 1.2f, false); } catch { }
             }
             return soulDamage;
         }

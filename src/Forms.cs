@@ -3,9 +3,6 @@ using UnityEngine;
 
 namespace NotRaces
 {
-    /// <summary>What kind of result an attack produces.</summary>
-    public enum AttackKind { Attack, Projectile, Leap }
-
     /// <summary>One attack of a form: its cost, damage and what it looks like.</summary>
     public class AttackDef
     {

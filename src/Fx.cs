@@ -82,7 +82,7 @@ namespace NotRaces
         }
         // Plays an effect list one-shot at a position.
         internal static void Play(EffectList list, Vector3 pos, Quaternion rot,
-            Transform parent, float scale, float lifetime = MaxLifetime)
+            Transform parent = null, float scale = 1f, float lifetime = MaxLifetime)
         {
             if (NotRacesPlugin.Headless || list == null || list.m_effectPrefabs == null)
                 return;

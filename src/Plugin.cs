@@ -112,7 +112,7 @@ namespace NotRaces
         private void OnDestroy()
         {
             // Removes every patch under this Guid when the plugin object is destroyed.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(Guid);
         }
     }
 
