@@ -98,7 +98,7 @@ namespace NotRaces.Tests
             Player p = NewWorld();
             Press(KeyCode.H);
             Click(race);
-            Click("Become a " + race);
+            Click(race == "Human" ? "Stay Human" : "Become a " + race);
             return p;
         }
 
