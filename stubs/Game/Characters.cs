@@ -48,7 +48,6 @@ public class HitData
     Character m_attacker;
 
     public void SetAttacker(Character attacker) { m_attacker = attacker; }
-    public Character GetAttacker() { return m_attacker; }
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
 }
 

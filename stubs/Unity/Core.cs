@@ -397,7 +397,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value.x, value.y, value.z); } }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 InverseTransformDirection(Vector3 dir) { return Quaternion.Inverse(rotation) * dir; }
 
@@ -438,7 +437,6 @@ namespace UnityEngine
         public static float time;
         public static float deltaTime;
         public static float unscaledTime;
-        public static int frameCount;
     }
 
     public static class Debug
@@ -460,7 +458,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
-            Time.frameCount++;
             Input.BeginFrame();
             Send("FixedUpdate");
             Rigidbody.StepAll(dt);

@@ -59,7 +59,6 @@ namespace UnityEngine
         public bool useGravity = true;
 
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
 
         internal override void OnAdded() { s_all.Add(this); }
         internal override void Remove() { s_all.Remove(this); base.Remove(); }
