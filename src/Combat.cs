@@ -238,7 +238,7 @@ namespace NotRaces
             {
                 try { p.RaiseSkill(Skills.SkillType.Unarmed, 0.4f); } catch (Exception e) { Util.LogOnce("raiseskill", e); }
             }
-            // Shake for leaps and other non-attack kinds, heavy pushes of 50 or more, or blunt
+            // Shake for leaps and other non-melee kinds, heavy pushes of 50 or more, or blunt
             // attacks that connected; leaps shake longer.
             if (def.Kind != AttackKind.Melee || def.Push >= 50f || (anyHit && def.Blunt > 0f))
             {
