@@ -218,6 +218,13 @@ namespace NotRaces.Tests
             Game.Wait(0.49f);
             Game.Press(KeyCode.Mouse0);
             Assert.Equal(43f, p.m_stamina, 2);
+
+            // Held for 3 s: cooldowns 0.6, 0.51, 0.42, then 0.33 at three stacks, and no shorter.
+            Game.Wait(3.5f);
+            World.Enemies[0].m_health = 10000f;
+            p.m_maxStamina = p.m_stamina = 1000f;
+            Game.Hold(KeyCode.Mouse0, 3f);
+            Assert.InRange((1000f - p.m_stamina) / 7f, 7.5f, 9.5f);
         }
 
         [Fact]
