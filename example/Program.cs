@@ -79,7 +79,7 @@ static class Program
 
     static void Click(string label)
     {
-        if (!GUI.Drawn.Any(d => d.StartsWith("[") && GUI.Plain(d.Trim('[', ']').Split(new[] { " / " }, StringSplitOptions.None)[0]) == label))
+        if (!GUI.Buttons.Contains(label))
         {
             System.Console.WriteLine("No button '" + label + "' on screen.");
             return;
@@ -135,8 +135,9 @@ static class Program
     // The creature model under a player, or the player's own shape.
     static string Model(Player p)
     {
-        int hidden = p.m_visual.GetComponentsInChildren<Renderer>(true).Count(r => r.forceRenderingOff);
-        int all = p.m_visual.GetComponentsInChildren<Renderer>(true).Length;
+        Renderer[] renderers = p.m_visual.GetComponentsInChildren<Renderer>(true);
+        int hidden = renderers.Count(r => r.forceRenderingOff);
+        int all = renderers.Length;
         for (int i = 0; i < p.transform.childCount; i++)
         {
             Transform t = p.transform.GetChild(i);

@@ -326,7 +326,10 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TakeInput()
+    public bool TakeInput() { return NoWindowOpen(); }
+
+    // Neither the player nor its controller takes input while a game window is open.
+    internal static bool NoWindowOpen()
     {
         return !Menu.IsVisible() && !Console.IsVisible() && !InventoryGui.IsVisible();
     }
@@ -412,10 +415,7 @@ public class PlayerController : MonoBehaviour
     static float Axis(string button) { return ZInput.GetButton(button) ? 1f : 0f; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TakeInput()
-    {
-        return !Menu.IsVisible() && !Console.IsVisible() && !InventoryGui.IsVisible();
-    }
+    public bool TakeInput() { return Player.NoWindowOpen(); }
 }
 
 public class BaseAI : MonoBehaviour

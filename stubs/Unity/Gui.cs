@@ -68,12 +68,15 @@ namespace UnityEngine
         public static Matrix4x4 matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, Vector3.one);
         public static int depth;
 
-        static List<string> s_pass = new List<string>();
-        static List<string> s_last = new List<string>();
+        static List<string> s_pass = new List<string>(), s_passButtons = new List<string>();
+        static List<string> s_last = new List<string>(), s_lastButtons = new List<string>();
         static string s_click;
 
         /// <summary>Stand-in only: the labels ("text") and buttons ("[text]") of the last OnGUI pass.</summary>
         public static List<string> Drawn => s_last;
+
+        /// <summary>Stand-in only: the clickable labels (see Plain) of the last pass's buttons.</summary>
+        public static List<string> Buttons => s_lastButtons;
 
         /// <summary>Stand-in only: the host clicks the button labelled so in the next OnGUI pass.</summary>
         public static void Click(string label) { s_click = label; }
@@ -86,11 +89,16 @@ namespace UnityEngine
             return (nl >= 0 ? s.Substring(0, nl) : s).Trim();
         }
 
-        internal static void BeginPass() { s_pass = new List<string>(); }
+        internal static void BeginPass()
+        {
+            s_pass = new List<string>();
+            s_passButtons = new List<string>();
+        }
 
         internal static void EndPass()
         {
             s_last = s_pass;
+            s_lastButtons = s_passButtons;
             s_click = null;
         }
 
@@ -99,7 +107,9 @@ namespace UnityEngine
         internal static bool RecordButton(string text)
         {
             s_pass.Add("[" + Regex.Replace(text ?? "", "<[^>]*>", "").Replace("\n", " / ") + "]");
-            if (s_click == null || Plain(text) != s_click) return false;
+            string label = Plain(text);
+            s_passButtons.Add(label);
+            if (s_click == null || label != s_click) return false;
             s_click = null;
             return true;
         }
