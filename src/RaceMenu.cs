@@ -374,6 +374,10 @@ namespace NotRaces
 
             GUILayout.BeginHorizontal();
 
+            // The details are laid out in Unity's Layout event, so a race clicked in a later event
+            // shows from the next one; changing the rows mid-event makes IMGUI throw.
+            RaceDef shown = Races.Get(s_selected);
+
             // Race list.
             GUILayout.BeginVertical(GUILayout.Width(230f));
             foreach (RaceDef rd in Races.All)
@@ -411,11 +415,11 @@ namespace NotRaces
             s_scroll = GUILayout.BeginScrollView(s_scroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar,
                 GUILayout.ExpandHeight(true));
 
-            DrawDetails(p, Races.Get(s_selected), playerRace);
+            DrawDetails(p, shown, playerRace);
 
             GUILayout.EndScrollView();
             GUILayout.Space(6f);
-            DrawButtons(p, mod, Races.Get(s_selected), playerRace);
+            DrawButtons(p, mod, shown, playerRace);
             GUILayout.EndVertical();
 
             GUILayout.EndHorizontal();

@@ -16,7 +16,14 @@ namespace NotRaces.Tests
             Assert.True(Game.OnScreen("Choose your bloodline"));
             Assert.True(Game.OnScreen("[Decide later]"));
 
-            Game.Click("Loxkin");
+            // Unity lays out a click's event as the event before it, so the click's pass keeps
+            // that pass's rows and the chosen race shows from the next pass.
+            int rows = GUI.Drawn.Count;
+            GUI.Click("Loxkin");
+            Game.Frames(1);
+            Assert.Equal(rows, GUI.Drawn.Count);
+            Game.Frames(1);
+            Assert.True(Game.OnScreen("LOXKIN"));
             Game.Click("Become a Loxkin");
 
             Assert.False(RaceMenu.IsOpen);
