@@ -48,7 +48,7 @@ namespace NotRaces
                 GameObject go = UnityEngine.Object.Instantiate(prefab, pos, rot);
                 // Scale multiplies the prefab's own local scale. For example, a prefab at 2 with
                 // scale 1.5 ends up at 3. Skipping the exact-1 case leaves the instance untouched.
-                if (!UnityEngine.Mathf.Approximately(scale, 1f))
+                if (!Mathf.Approximately(scale, 1f))
                     go.transform.localScale = prefab.transform.localScale * scale;
                 // World position stays true, so the instance keeps the position and rotation
                 // passed in rather than being offset by the parent.

@@ -13,7 +13,7 @@ namespace NotRaces
             try
             {
                 if (__instance.GetComponent<NotRacesPlayer>() == null)
-                    ((Component)__instance).gameObject.AddComponent<NotRacesPlayer>();
+                    __instance.gameObject.AddComponent<NotRacesPlayer>();
             }
             catch (Exception e) { Util.LogOnce("player-awake", e); }
         }

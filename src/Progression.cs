@@ -27,7 +27,7 @@ namespace NotRaces
                     List<string> gk = zs.GetGlobalKeys();
                     if (gk != null)
                         foreach (string k in gk)
-                            Progression.AddKey(k);
+                            AddKey(k);
                 }
             }
             catch (Exception ex) { Util.LogOnce("globalkeys", ex); }
@@ -39,7 +39,7 @@ namespace NotRaces
                 Player p = Player.m_localPlayer;
                 if (p != null && p.m_uniques != null)
                     foreach (string u in p.m_uniques)
-                        Progression.AddKey(u);
+                        AddKey(u);
             }
             catch (Exception ex) { Util.LogOnce("uniquekeys", ex); }
         }
@@ -65,14 +65,14 @@ namespace NotRaces
         {
             // An empty or null requirement counts as always met.
             if (string.IsNullOrEmpty(key)) return true;
-            Progression.Refresh();
+            Refresh();
             return s_keys.Contains(key.ToLowerInvariant());
         }
 
         // How many bosses are down (the main power level).
         internal static int Bosses()
         {
-            Progression.Refresh();
+            Refresh();
             int n = 0;
             // A key counts once however many sources carry it, because the set drops duplicates.
             foreach (string k in s_keys)
@@ -83,7 +83,7 @@ namespace NotRaces
         // Damage scaling by the number of bosses defeated; everything past the last entry shares the last value.
         private static readonly float[] s_damage = { 1.0f, 1.4f, 1.9f, 2.6f, 3.4f, 4.2f, 5.0f, 5.8f, 6.6f, 7.4f };
         internal static float DamageScale(int bosses) =>
-            Progression.s_damage[Mathf.Clamp(bosses, 0, Progression.s_damage.Length - 1)];
+            s_damage[Mathf.Clamp(bosses, 0, s_damage.Length - 1)];
         /// <summary>
         /// Starts at 0.5 and adds 0.25 per boss, reaching the 2.75 cap at nine bosses; e.g. 3
         /// bosses -&gt; 1.25.

@@ -40,7 +40,7 @@ namespace NotRaces
             // A cached template that Unity has destroyed compares equal to null and is rebuilt.
             if (!s_passive.TryGetValue(race.Id, out SE_Stats se) || se == null)
             {
-                se = StatusEffects.NewStats("NotRaces_Passive_" + race.Id);
+                se = NewStats("NotRaces_Passive_" + race.Id);
                 se.m_name = race.Name + " blood";
                 se.m_tooltip = race.Tagline;
                 if (race.SkillGain > 0f)
@@ -68,7 +68,7 @@ namespace NotRaces
         {
             if (!s_forms.TryGetValue(form.Id, out SE_Stats se) || se == null)
             {
-                se = StatusEffects.NewStats("NotRaces_Form_" + form.Id);
+                se = NewStats("NotRaces_Form_" + form.Id);
                 se.m_name = form.Name + " form";
                 se.m_tooltip = form.Blurb;
                 if (!string.IsNullOrEmpty(form.PassiveName))
@@ -90,15 +90,15 @@ namespace NotRaces
             foreach (RaceDef other in Races.All)
                 if (other.Id != race)
                 {
-                    int h = StatusEffects.PassiveHash(other.Id);
+                    int h = PassiveHash(other.Id);
                     if (seman.HaveStatusEffect(h)) seman.RemoveStatusEffect(h, true);
                 }
 
             RaceDef def = Races.Get(race);
             // Adds nothing if this race's passive is already active, so repeated calls stay
             // idempotent.
-            if (def == null || seman.HaveStatusEffect(StatusEffects.PassiveHash(race))) return;
-            SE_Stats template = StatusEffects.GetPassiveTemplate(def);
+            if (def == null || seman.HaveStatusEffect(PassiveHash(race))) return;
+            SE_Stats template = GetPassiveTemplate(def);
             if (template != null) seman.AddStatusEffect(template, false);
         }
 
@@ -109,7 +109,7 @@ namespace NotRaces
 
             // The cached template is changed in place on every call, so all users of this form
             // template see the latest boss scaling.
-            SE_Stats se = StatusEffects.GetFormTemplate(form);
+            SE_Stats se = GetFormTemplate(form);
             float hp = Progression.HealthScale(bosses);
             // A ttl of zero keeps the form active until it is removed.
             se.m_ttl = 0f;
@@ -124,7 +124,7 @@ namespace NotRaces
             se.m_addArmor = form.Armor * hp;
             se.m_mods = new List<HitData.DamageModPair>(form.Mods);
 
-            int key = StatusEffects.FormHash(form.Id);
+            int key = FormHash(form.Id);
             // Removed and added again so the new values take effect instead of leaving the old
             // instance with outdated numbers.
             if (seman.HaveStatusEffect(key)) seman.RemoveStatusEffect(key, true);
@@ -134,7 +134,7 @@ namespace NotRaces
         internal static StatusEffect GetForm(Player p, FormId form)
         {
             SEMan seman = p != null ? p.GetSEMan() : null;
-            return seman == null ? null : seman.GetStatusEffect(StatusEffects.FormHash(form));
+            return seman == null ? null : seman.GetStatusEffect(FormHash(form));
         }
 
         internal static void RemoveForm(Player p, FormId form)
@@ -142,7 +142,7 @@ namespace NotRaces
             SEMan seman = p != null ? p.GetSEMan() : null;
             // FormId.None has no status effect to remove.
             if (seman == null || form == FormId.None) return;
-            int key = StatusEffects.FormHash(form);
+            int key = FormHash(form);
             if (seman.HaveStatusEffect(key)) seman.RemoveStatusEffect(key, true);
         }
 
@@ -156,12 +156,12 @@ namespace NotRaces
             {
                 foreach (RaceDef r in Races.All)
                 {
-                    int key = StatusEffects.PassiveHash(r.Id);
+                    int key = PassiveHash(r.Id);
                     if (seman.HaveStatusEffect(key)) seman.RemoveStatusEffect(key, true);
                 }
                 foreach (FormDef f in Forms.All)
                 {
-                    int key = StatusEffects.FormHash(f.Id);
+                    int key = FormHash(f.Id);
                     if (seman.HaveStatusEffect(key)) seman.RemoveStatusEffect(key, true);
                 }
             }
