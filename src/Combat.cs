@@ -122,8 +122,8 @@ namespace NotRaces
                 Shoot(p, form, def, ca, mult);
                 return;
             }
-            float soulDamage = AreaHit(p, form, def, ca, mult);
-            if (soulDamage > 0f && owner != null) owner.OnHitCreatures(soulDamage);
+            float characterDamage = AreaHit(p, form, def, ca, mult);
+            if (characterDamage > 0f && owner != null) owner.OnHitCreatures(characterDamage);
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace NotRaces
         }
 
         /// <summary>
-        /// Returns the summed scaled damage dealt to characters, for the soul reward. Regular
+        /// Returns the summed scaled damage dealt to characters, for frenzy and lifesteal. Regular
         /// attacks centre one metre up in front of the player, other kinds half a metre up.
         /// </summary>
         private static float AreaHit(Player p, FormDef form, AttackDef def, CreatureAttack ca, float mult)
@@ -185,7 +185,7 @@ namespace NotRaces
             s_done.Clear();
             bool anyCharacter = false;
             bool anyHit = false;
-            float soulDamage = 0f;
+            float characterDamage = 0f;
             for (int i = 0; i < n; i++)
             {
                 Collider col = s_hits[i];
@@ -206,14 +206,14 @@ namespace NotRaces
                     if (!NotRacesPlugin.AttacksHitBuildings.Value && (go.GetComponent<WearNTear>() != null || go.GetComponent<Piece>() != null)) continue;
                 }
                 s_done.Add(go);
-                Vector3 hp = col.bounds.ClosestPoint(c);
-                Vector3 dir = hp - t.position; dir.y = 0f; if (dir.sqrMagnitude < 0.0001f) dir = t.forward;
+                Vector3 point = col.bounds.ClosestPoint(c);
+                Vector3 dir = point - t.position; dir.y = 0f; if (dir.sqrMagnitude < 0.0001f) dir = t.forward;
                 HitData h = MakeHit(p, def, mult, tier);
-                h.m_point = hp;
+                h.m_point = point;
                 h.m_dir = dir.normalized;
                 h.m_hitCollider = col;
                 // Chop and pickaxe are left out, so only damage that can hurt creatures counts
-                // toward soul damage.
+                // toward the character damage.
                 float total = def.Blunt + def.Slash + def.Pierce + def.Fire + def.Frost + def.Poison + def.Spirit;
                 try
                 {
@@ -224,14 +224,14 @@ namespace NotRaces
                     if (ch != null)
                     {
                         anyCharacter = true;
-                        soulDamage += total * mult;
+                        characterDamage += total * mult;
                     }
                 }
                 catch (Exception e) { Util.LogOnce("damage-" + go.name, e); }
                 if (ca != null)
                 {
-                    if (ca.Attack != null) Fx.Play(ca.Attack.m_hitEffect, hp, Quaternion.identity);
-                    if (ca.Item != null && ca.Item.m_shared != null) Fx.Play(ca.Item.m_shared.m_hitEffect, hp, Quaternion.identity);
+                    if (ca.Attack != null) Fx.Play(ca.Attack.m_hitEffect, point, Quaternion.identity);
+                    if (ca.Item != null && ca.Item.m_shared != null) Fx.Play(ca.Item.m_shared.m_hitEffect, point, Quaternion.identity);
                 }
             }
             if (anyCharacter)
@@ -244,7 +244,7 @@ namespace NotRaces
             {
                 try { if (GameCamera.instance != null) GameCamera.instance.AddShake(c, 20f, def.Kind == AttackKind.Melee ? 0.5f : 1.2f, false); } catch { }
             }
-            return soulDamage;
+            return characterDamage;
         }
 
         private static void Shoot(Player p, FormDef form, AttackDef def, CreatureAttack ca, float mult)
@@ -267,9 +267,9 @@ namespace NotRaces
             int count = Mathf.Max(1, def.Projectiles);
             // Axis for pitch spread, perpendicular to aim and world up; when aiming straight up or
             // down the player's right is used.
-            Vector3 up = Vector3.Cross(Vector3.up, dir);
-            if (up.sqrMagnitude < 0.001f) up = t.right;
-            up.Normalize();
+            Vector3 pitchAxis = Vector3.Cross(Vector3.up, dir);
+            if (pitchAxis.sqrMagnitude < 0.001f) pitchAxis = t.right;
+            pitchAxis.Normalize();
             for (int i = 0; i < count; i++)
             {
                 Vector3 d = dir;
@@ -280,7 +280,7 @@ namespace NotRaces
                     // projectiles and Spread 10: about -10, 0 and +10.
                     float yaw = count > 1 ? Mathf.Lerp(-def.Spread, def.Spread, i / (float)(count - 1)) + UnityEngine.Random.Range(-2.0f, 2.0f) : UnityEngine.Random.Range(-def.Spread, def.Spread);
                     float pitch = UnityEngine.Random.Range(-def.Spread * 0.35f, def.Spread * 0.35f);
-                    d = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(pitch, up) * dir;
+                    d = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(pitch, pitchAxis) * dir;
                 }
                 // One HitData per projectile, since the projectile and RayHit each keep and change
                 // their own.

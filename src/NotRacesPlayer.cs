@@ -1212,12 +1212,12 @@ namespace NotRaces
             }
             s_tmpRenderers.Clear();
             visual.GetComponentsInChildren(true, s_tmpRenderers);
-            Transform pet = m_puppet != null && m_puppet.Root != null ? m_puppet.Root.transform : null;
+            Transform puppetRoot = m_puppet != null && m_puppet.Root != null ? m_puppet.Root.transform : null;
             foreach (Renderer r in s_tmpRenderers)
             {
                 // The puppet may be parented under the player visual; its renderers must never be
                 // hidden.
-                if (r == null || (pet != null && r.transform.IsChildOf(pet)))
+                if (r == null || (puppetRoot != null && r.transform.IsChildOf(puppetRoot)))
                 {
                     continue;
                 }

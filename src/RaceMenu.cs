@@ -353,7 +353,7 @@ namespace NotRaces
             Frame(new Rect(win.x + 5f, win.y + 5f, win.width - 10f, win.height - 10f), s_texLine, 1f);
 
             RaceId playerRace = RaceStore.GetRace(p);
-            int kills = Progression.Bosses();
+            int bosses = Progression.Bosses();
 
             GUILayout.BeginArea(new Rect(win.x + 22f, win.y + 16f, win.width - 44f, win.height - 32f));
 
@@ -402,7 +402,7 @@ namespace NotRaces
 
             GUILayout.FlexibleSpace();
             GUILayout.Label(
-                string.Format("Bosses defeated: {0}\nBeast damage x{1:0.0}", C(Gold, kills.ToString()), Progression.DamageScale(kills)),
+                string.Format("Bosses defeated: {0}\nBeast damage x{1:0.0}", C(Gold, bosses.ToString()), Progression.DamageScale(bosses)),
                 s_small);
             GUILayout.Label(C(Gold, Util.KeyName(NotRacesPlugin.MorphKey.Value)) + " transform   "
                 + C(Gold, Util.KeyName(NotRacesPlugin.MenuKey.Value)) + " this menu", s_small);

@@ -110,7 +110,7 @@ namespace NotRaces
             // The cached template is changed in place on every call, so all users of this form
             // template see the latest boss scaling.
             SE_Stats se = GetFormTemplate(form);
-            float hp = Progression.HealthScale(bosses);
+            float healthScale = Progression.HealthScale(bosses);
             // A ttl of zero keeps the form active until it is removed.
             se.m_ttl = 0f;
             se.m_speedModifier = form.Speed;
@@ -121,7 +121,7 @@ namespace NotRaces
             se.m_staminaRegenMultiplier = form.StaminaRegen;
             se.m_fallDamageModifier = form.FallDamage;
             // Only armor grows with progress, e.g. 3 bosses give form.Armor * 1.25.
-            se.m_addArmor = form.Armor * hp;
+            se.m_addArmor = form.Armor * healthScale;
             se.m_mods = new List<HitData.DamageModPair>(form.Mods);
 
             int key = FormHash(form.Id);
