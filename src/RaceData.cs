@@ -26,7 +26,7 @@ namespace NotRaces
         public string[] Weakness = new string[0];
     }
 
-    internal static class D
+    internal static class DefHelpers
     {
         internal static HitData.DamageModPair Mod(HitData.DamageType type, HitData.DamageModifier mod)
         {
@@ -70,12 +70,12 @@ namespace NotRaces
             fenring.HealthRegen = 1.5f;
             fenring.StaminaRegen = 1.25f;
             fenring.FallDamage = -0.5f;
-            fenring.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak));
+            fenring.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak));
             fenring.PassiveName = "Bloodlust";
             fenring.PassiveText = "your claws heal you for 15% of the damage they deal";
             fenring.Lifesteal = 0.15f;
-            fenring.FxColor = D.Rgb(1f, 0.22f, 0.12f);
-            fenring.FxColor2 = D.Rgb(0.55f, 0.04f, 0.06f);
+            fenring.FxColor = DefHelpers.Rgb(1f, 0.22f, 0.12f);
+            fenring.FxColor2 = DefHelpers.Rgb(0.55f, 0.04f, 0.06f);
             fenring.PowerEffects = new[] { "GP_Eikthyr", "GP_Bonemass" };
             fenring.Stride = 1.5f;
             fenring.DefScale = 0.85f;
@@ -120,8 +120,8 @@ namespace NotRaces
             wolf.RunStaminaDrain = -1f;
             wolf.PassiveName = "Swift hunter";
             wolf.PassiveText = "running costs no stamina";
-            wolf.FxColor = D.Rgb(0.78f, 0.84f, 1f);
-            wolf.FxColor2 = D.Rgb(0.30f, 0.36f, 0.52f);
+            wolf.FxColor = DefHelpers.Rgb(0.78f, 0.84f, 1f);
+            wolf.FxColor2 = DefHelpers.Rgb(0.30f, 0.36f, 0.52f);
             wolf.PowerEffects = new[] { "GP_Eikthyr" };
             wolf.Stride = 1.2f;
             wolf.Mouth = new Vector2(1.2f, 0.8f);
@@ -165,14 +165,14 @@ namespace NotRaces
             ulv.HealthRegen = 1.5f;
             ulv.StaminaRegen = 1.25f;
             ulv.FallDamage = -0.5f;
-            ulv.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Resistant));
+            ulv.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Resistant));
             ulv.PassiveName = "Frenzy";
             ulv.PassiveText = "every hit makes your next attacks faster (up to 3 stacks)";
             ulv.Frenzy = true;
             ulv.UnlockKey = "defeated_bonemass";
             ulv.UnlockText = "Defeat Bonemass to unlock";
-            ulv.FxColor = D.Rgb(0.40f, 1f, 0.85f);
-            ulv.FxColor2 = D.Rgb(0.10f, 0.35f, 0.42f);
+            ulv.FxColor = DefHelpers.Rgb(0.40f, 1f, 0.85f);
+            ulv.FxColor2 = DefHelpers.Rgb(0.10f, 0.35f, 0.42f);
             ulv.PowerEffects = new[] { "GP_Bonemass", "GP_Eikthyr" };
             ulv.Stride = 1.5f;
             ulv.DefScale = 0.85f;
@@ -212,13 +212,13 @@ namespace NotRaces
             cultist.JumpUp = 0.4f;
             cultist.HealthRegen = 1.5f;
             cultist.FallDamage = -0.5f;
-            cultist.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Resistant));
+            cultist.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Resistant));
             cultist.PassiveName = "Burning claws";
             cultist.PassiveText = "your claws set enemies on fire";
             cultist.UnlockKey = "defeated_dragon";
             cultist.UnlockText = "Defeat Moder to unlock";
-            cultist.FxColor = D.Rgb(1f, 0.55f, 0.12f);
-            cultist.FxColor2 = D.Rgb(0.6f, 0.1f, 0.02f);
+            cultist.FxColor = DefHelpers.Rgb(1f, 0.55f, 0.12f);
+            cultist.FxColor2 = DefHelpers.Rgb(0.6f, 0.1f, 0.02f);
             cultist.PowerEffects = new[] { "GP_Yagluth", "GP_Eikthyr" };
             cultist.Stride = 1.5f;
             cultist.DefScale = 0.85f;
@@ -254,7 +254,7 @@ namespace NotRaces
             drake.BaseHp = 20f;
             drake.Armor = 2f;
             drake.FallDamage = -1f;
-            drake.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
+            drake.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
             drake.PassiveName = "Frost aura";
             drake.PassiveText = "enemies within 5 m are chilled and slowed";
             drake.AuraRadius = 5f;
@@ -269,8 +269,8 @@ namespace NotRaces
             drake.FlyFastStamina = 7f;
             drake.TakeoffStamina = 6f;
             drake.Mouth = new Vector2(1.6f, 1.2f);
-            drake.FxColor = D.Rgb(0.55f, 0.88f, 1f);
-            drake.FxColor2 = D.Rgb(0.9f, 0.98f, 1f);
+            drake.FxColor = DefHelpers.Rgb(0.55f, 0.88f, 1f);
+            drake.FxColor2 = DefHelpers.Rgb(0.9f, 0.98f, 1f);
             drake.PowerEffects = new[] { "GP_Moder" };
             drake.Stride = 1.2f;
             drake.DefScale = 0.75f;
@@ -312,13 +312,13 @@ namespace NotRaces
             asksvin.JumpForward = 0.3f;
             asksvin.StaminaRegen = 1.2f;
             asksvin.FallDamage = -0.5f;
-            asksvin.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Immune));
+            asksvin.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Immune));
             asksvin.PassiveName = "Ash scales";
             asksvin.PassiveText = "you are immune to fire";
             asksvin.UnlockKey = "defeated_gdking";
             asksvin.UnlockText = "Defeat The Elder to unlock";
-            asksvin.FxColor = D.Rgb(1f, 0.45f, 0.15f);
-            asksvin.FxColor2 = D.Rgb(0.35f, 0.12f, 0.05f);
+            asksvin.FxColor = DefHelpers.Rgb(1f, 0.45f, 0.15f);
+            asksvin.FxColor2 = DefHelpers.Rgb(0.35f, 0.12f, 0.05f);
             asksvin.PowerEffects = new[] { "GP_Fader", "GP_Moder" };
             asksvin.Stride = 1.6f;
             asksvin.Mouth = new Vector2(1.8f, 1.2f);
@@ -356,7 +356,7 @@ namespace NotRaces
             moder.Armor = 10f;
             moder.Speed = -0.1f;
             moder.FallDamage = -1f;
-            moder.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
+            moder.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Immune));
             moder.PassiveName = "Winter's breath";
             moder.PassiveText = "enemies within 8 m are chilled and slowed";
             moder.AuraRadius = 8f;
@@ -374,8 +374,8 @@ namespace NotRaces
             moder.Mouth = new Vector2(3f, 1.6f);
             moder.UnlockKey = "defeated_dragon";
             moder.UnlockText = "Defeat Moder to unlock";
-            moder.FxColor = D.Rgb(0.7f, 0.95f, 1f);
-            moder.FxColor2 = D.Rgb(0.35f, 0.6f, 1f);
+            moder.FxColor = DefHelpers.Rgb(0.7f, 0.95f, 1f);
+            moder.FxColor2 = DefHelpers.Rgb(0.35f, 0.6f, 1f);
             moder.PowerEffects = new[] { "GP_Moder" };
             moder.Stride = 2.6f;
             moder.DefScale = 0.2f;
@@ -416,8 +416,8 @@ namespace NotRaces
             fader.HealthRegen = 1.3f;
             fader.FallDamage = -1f;
             fader.CanDodge = false;
-            fader.Mods.Add(D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Immune));
-            fader.Mods.Add(D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Weak));
+            fader.Mods.Add(DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Immune));
+            fader.Mods.Add(DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Weak));
             fader.PassiveName = "Inferno aura";
             fader.PassiveText = "enemies within 6 m burn";
             fader.AuraRadius = 6f;
@@ -426,8 +426,8 @@ namespace NotRaces
             fader.UnlockKey = "defeated_fader";
             fader.UnlockText = "Defeat Fader to unlock";
             fader.Mouth = new Vector2(3.2f, 2.2f);
-            fader.FxColor = D.Rgb(1f, 0.38f, 0.06f);
-            fader.FxColor2 = D.Rgb(1f, 0.82f, 0.25f);
+            fader.FxColor = DefHelpers.Rgb(1f, 0.38f, 0.06f);
+            fader.FxColor2 = DefHelpers.Rgb(1f, 0.82f, 0.25f);
             fader.PowerEffects = new[] { "GP_Fader", "GP_Yagluth" };
             fader.Stride = 3f;
             fader.DefScale = 0.18f;
@@ -473,8 +473,8 @@ namespace NotRaces
             troll.PassiveText = "heals 2% of your max health every second";
             troll.RegenPerSecond = 0.02f;
             troll.Mouth = new Vector2(1.2f, 2.4f);
-            troll.FxColor = D.Rgb(0.45f, 0.95f, 0.4f);
-            troll.FxColor2 = D.Rgb(0.2f, 0.5f, 0.85f);
+            troll.FxColor = DefHelpers.Rgb(0.45f, 0.95f, 0.4f);
+            troll.FxColor2 = DefHelpers.Rgb(0.2f, 0.5f, 0.85f);
             troll.PowerEffects = new[] { "GP_TheElder" };
             troll.Stride = 2.2f;
             troll.DefScale = 0.5f;
@@ -517,13 +517,13 @@ namespace NotRaces
             lox.HealthRegen = 1.3f;
             lox.CanJump = false;
             lox.CanDodge = false;
-            lox.Mods.Add(D.Mod(HitData.DamageType.Blunt, HitData.DamageModifier.Resistant));
+            lox.Mods.Add(DefHelpers.Mod(HitData.DamageType.Blunt, HitData.DamageModifier.Resistant));
             lox.PassiveName = "Immovable";
             lox.PassiveText = "nothing can stagger you or knock you back";
             lox.Immovable = true;
             lox.Mouth = new Vector2(2f, 1.6f);
-            lox.FxColor = D.Rgb(1f, 0.75f, 0.32f);
-            lox.FxColor2 = D.Rgb(0.65f, 0.4f, 0.2f);
+            lox.FxColor = DefHelpers.Rgb(1f, 0.75f, 0.32f);
+            lox.FxColor2 = DefHelpers.Rgb(0.65f, 0.4f, 0.2f);
             lox.PowerEffects = new[] { "GP_TheElder", "GP_Bonemass" };
             lox.Stride = 2f;
             lox.DefScale = 0.6f;
@@ -595,7 +595,7 @@ namespace NotRaces
                 Forms = new[] { FormId.Fenring, FormId.Wolf, FormId.Ulv, FormId.Cultist },
                 Speed = 0.1f,
                 RunStaminaDrain = -0.25f,
-                Mods = { D.Mod(HitData.DamageType.Spirit, HitData.DamageModifier.Weak) },
+                Mods = { DefHelpers.Mod(HitData.DamageType.Spirit, HitData.DamageModifier.Weak) },
                 Gifts = new[] { "+10% movement speed", "-25% stamina drain while running", "Moon-blessed: beast forms deal +25% damage at night" },
                 Weakness = new[] { "Weak to spirit damage (silver)" }
             },
@@ -608,7 +608,7 @@ namespace NotRaces
                 Forms = new[] { FormId.Drake, FormId.Asksvin, FormId.Moder, FormId.Fader },
                 FallDamage = -0.5f,
                 ColdResistance = true,
-                Mods = { D.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Resistant), D.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak) },
+                Mods = { DefHelpers.Mod(HitData.DamageType.Frost, HitData.DamageModifier.Resistant), DefHelpers.Mod(HitData.DamageType.Fire, HitData.DamageModifier.Weak) },
                 Gifts = new[] { "Resistant to frost - the cold cannot freeze you", "-50% fall damage" },
                 Weakness = new[] { "Weak to fire (the Asksvin and Fader forms are immune)" }
             },
@@ -621,7 +621,7 @@ namespace NotRaces
                 Forms = new[] { FormId.Troll },
                 HealthRegen = 1.5f,
                 Carry = 75f,
-                Mods = { D.Mod(HitData.DamageType.Pierce, HitData.DamageModifier.Weak) },
+                Mods = { DefHelpers.Mod(HitData.DamageType.Pierce, HitData.DamageModifier.Weak) },
                 Gifts = new[] { "+50% health regeneration", "+75 carry weight" },
                 Weakness = new[] { "Weak to pierce damage (arrows, spears)" }
             },
@@ -634,7 +634,7 @@ namespace NotRaces
                 Forms = new[] { FormId.Lox },
                 Carry = 150f,
                 StaminaRegen = 1.1f,
-                Mods = { D.Mod(HitData.DamageType.Poison, HitData.DamageModifier.Weak) },
+                Mods = { DefHelpers.Mod(HitData.DamageType.Poison, HitData.DamageModifier.Weak) },
                 Gifts = new[] { "+150 carry weight", "+10% stamina regeneration" },
                 Weakness = new[] { "Weak to poison" }
             }

@@ -220,7 +220,7 @@ namespace NotRaces
         private static GUIStyle ButtonStyle(int size, Texture2D normal, Texture2D hover, Texture2D active,
             string textColor, TextAnchor anchor)
         {
-            // Rich text is on for all styles, so labels can embed the color tags built by C.
+            // Rich text is on for all styles, so labels can embed the color tags built by Colored.
             GUIStyle s = Style(GUI.skin.button, size, textColor, FontStyle.Bold);
             s.alignment = anchor;
             s.wordWrap = false;
@@ -313,7 +313,7 @@ namespace NotRaces
             GUILayout.Space(8f);
         }
 
-        private static string C(string color, string text)
+        private static string Colored(string color, string text)
         {
             return "<color=" + color + ">" + text + "</color>";
         }
@@ -365,7 +365,7 @@ namespace NotRaces
             GUILayout.Space(10f);
             GUILayout.Label(
                 playerRace != RaceId.None
-                    ? "Your bloodline: " + C(Gold, Races.Get(playerRace).Name)
+                    ? "Your bloodline: " + Colored(Gold, Races.Get(playerRace).Name)
                     : "Choose your bloodline",
                 s_subtitle);
             GUILayout.EndVertical();
@@ -384,7 +384,7 @@ namespace NotRaces
             {
                 GUIStyle style = rd.Id == s_selected ? s_raceButtonSelected : s_raceButton;
                 string label = rd.Name + (rd.Id == playerRace
-                    ? "\n<size=13>" + C(Green, "your bloodline") + "</size>"
+                    ? "\n<size=13>" + Colored(Green, "your bloodline") + "</size>"
                     : "");
                 // The rect is reserved first so the icon can be drawn over the button at the same
                 // position.
@@ -402,10 +402,10 @@ namespace NotRaces
 
             GUILayout.FlexibleSpace();
             GUILayout.Label(
-                string.Format("Bosses defeated: {0}\nBeast damage x{1:0.0}", C(Gold, bosses.ToString()), Progression.DamageScale(bosses)),
+                string.Format("Bosses defeated: {0}\nBeast damage x{1:0.0}", Colored(Gold, bosses.ToString()), Progression.DamageScale(bosses)),
                 s_small);
-            GUILayout.Label(C(Gold, Util.KeyName(NotRacesPlugin.MorphKey.Value)) + " transform   "
-                + C(Gold, Util.KeyName(NotRacesPlugin.MenuKey.Value)) + " this menu", s_small);
+            GUILayout.Label(Colored(Gold, Util.KeyName(NotRacesPlugin.MorphKey.Value)) + " transform   "
+                + Colored(Gold, Util.KeyName(NotRacesPlugin.MenuKey.Value)) + " this menu", s_small);
             GUILayout.EndVertical();
 
             GUILayout.Space(18f);
@@ -439,14 +439,14 @@ namespace NotRaces
             GUILayout.Label(rd.Tagline, s_tagline);
 
             // Gifts.
-            GUILayout.Label("BLOOD GIFTS  " + C(Grey, "- always active"), s_header);
+            GUILayout.Label("BLOOD GIFTS  " + Colored(Grey, "- always active"), s_header);
             foreach (string gift in rd.Gifts)
-                GUILayout.Label("  " + C(Green, "+") + "  " + gift, s_body);
+                GUILayout.Label("  " + Colored(Green, "+") + "  " + gift, s_body);
 
             // Weakness.
             GUILayout.Label("WEAKNESS", s_header);
             foreach (string weak in rd.Weakness)
-                GUILayout.Label("  " + C(Red, weak == "None" ? "-" : "!") + "  " + weak, s_body);
+                GUILayout.Label("  " + Colored(Red, weak == "None" ? "-" : "!") + "  " + weak, s_body);
 
             // A race with no forms stops here; the text assumes that only humans have none.
             if (rd.Forms.Length == 0)
@@ -457,7 +457,7 @@ namespace NotRaces
             }
 
             string morph = Util.KeyName(NotRacesPlugin.MorphKey.Value);
-            GUILayout.Label("BEAST FORMS  " + C(Grey, rd.Forms.Length > 1
+            GUILayout.Label("BEAST FORMS  " + Colored(Grey, rd.Forms.Length > 1
                 ? "- tap " + morph + " to transform, hold " + morph + " to switch form. You stay transformed as long as you like."
                 : "- tap " + morph + " to transform. You stay transformed as long as you like."), s_header);
 
@@ -472,8 +472,8 @@ namespace NotRaces
                 Rect iconRect = GUILayoutUtility.GetRect(40f, 40f, GUILayout.Width(40f), GUILayout.Height(40f));
                 GUILayout.BeginVertical();
                 GUILayout.Space(6f);
-                string unlockLabel = fd.IsUnlocked ? "" : "   " + C(Red, "(" + (fd.UnlockText ?? "locked") + ")");
-                GUILayout.Label(C(Ice, fd.Name.ToUpperInvariant()) + unlockLabel, s_header);
+                string unlockLabel = fd.IsUnlocked ? "" : "   " + Colored(Red, "(" + (fd.UnlockText ?? "locked") + ")");
+                GUILayout.Label(Colored(Ice, fd.Name.ToUpperInvariant()) + unlockLabel, s_header);
                 GUILayout.EndVertical();
                 GUILayout.FlexibleSpace();
                 // Form buttons appear only for the player's own race, only with several forms and
@@ -494,22 +494,22 @@ namespace NotRaces
                 if (Event.current.type == EventType.Repaint)
                     DrawSprite(iconRect, Util.ItemIcon(fd.Icon));
 
-                GUILayout.Label("  " + C(Grey, fd.Blurb), s_body);
+                GUILayout.Label("  " + Colored(Grey, fd.Blurb), s_body);
                 if (!string.IsNullOrEmpty(fd.PassiveName))
-                    GUILayout.Label("  " + C(Gold, "Passive - " + fd.PassiveName + ":") + " " + fd.PassiveText, s_body);
+                    GUILayout.Label("  " + Colored(Gold, "Passive - " + fd.PassiveName + ":") + " " + fd.PassiveText, s_body);
                 foreach (string feature in fd.Features)
-                    GUILayout.Label("  " + C(Ice, "*") + "  " + feature, s_body);
+                    GUILayout.Label("  " + Colored(Ice, "*") + "  " + feature, s_body);
                 if (fd.Primary != null)
-                    GUILayout.Label("  " + C(Ice, "*") + "  " + AttackLine("Left mouse", fd.Primary), s_body);
+                    GUILayout.Label("  " + Colored(Ice, "*") + "  " + AttackLine("Left mouse", fd.Primary), s_body);
                 if (fd.Secondary != null)
-                    GUILayout.Label("  " + C(Ice, "*") + "  " + AttackLine("Right mouse", fd.Secondary), s_body);
+                    GUILayout.Label("  " + Colored(Ice, "*") + "  " + AttackLine("Right mouse", fd.Secondary), s_body);
             }
         }
 
         private static string AttackLine(string button, AttackDef a)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            sb.Append(C(Gold, button)).Append(" - ").Append(a.Name);
+            sb.Append(Colored(Gold, button)).Append(" - ").Append(a.Name);
             System.Collections.Generic.List<string> details = new System.Collections.Generic.List<string>();
             // A custom note replaces the default wording for leap and stomp attacks.
             if (!string.IsNullOrEmpty(a.Note)) details.Add(a.Note);
@@ -518,7 +518,7 @@ namespace NotRaces
             if (a.Projectiles > 1) details.Add(a.Projectiles + " projectiles");
             if (a.Chop > 0 || a.Pickaxe > 0) details.Add("breaks trees and rocks");
             details.Add(Mathf.RoundToInt(a.Stamina) + " stamina");
-            sb.Append(C(Grey, " (" + string.Join(", ", details.ToArray()) + ")"));
+            sb.Append(Colored(Grey, " (" + string.Join(", ", details.ToArray()) + ")"));
             return sb.ToString();
         }
 
