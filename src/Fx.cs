@@ -11,7 +11,7 @@ namespace NotRaces
         /// <summary>
         /// Default lifetime in seconds for one-shot instances, after which Spawn destroys them.
         /// </summary>
-        private const float MaxLifetime = 12f;
+        internal const float MaxLifetime = 12f;
         // Rejects any prefab that would create real game objects when instantiated.
         internal static bool IsSafe(GameObject prefab)
         {

@@ -831,11 +831,11 @@ namespace NotRaces
             Vector3 at = transform.position + Vector3.up * 1f;
             if (ca.Attack != null)
             {
-                Fx.Play(ca.Attack.m_startEffect, at, transform.rotation, transform, scale, 12f);
+                Fx.Play(ca.Attack.m_startEffect, at, transform.rotation, transform, scale, Fx.MaxLifetime);
             }
             if (ca.Item != null && ca.Item.m_shared != null)
             {
-                Fx.Play(ca.Item.m_shared.m_startEffect, at, transform.rotation, transform, scale, 12f);
+                Fx.Play(ca.Item.m_shared.m_startEffect, at, transform.rotation, transform, scale, Fx.MaxLifetime);
             }
             StartCoroutine(TriggerEffectsLater(ca, def.HitDelay, scale));
         }
@@ -856,11 +856,11 @@ namespace NotRaces
             Vector3 at = transform.position + transform.forward * 1f + Vector3.up * 1f;
             if (ca.Attack != null)
             {
-                Fx.Play(ca.Attack.m_triggerEffect, at, transform.rotation, transform, scale, 12f);
+                Fx.Play(ca.Attack.m_triggerEffect, at, transform.rotation, transform, scale, Fx.MaxLifetime);
             }
             if (ca.Item != null && ca.Item.m_shared != null)
             {
-                Fx.Play(ca.Item.m_shared.m_triggerEffect, at, transform.rotation, transform, scale, 12f);
+                Fx.Play(ca.Item.m_shared.m_triggerEffect, at, transform.rotation, transform, scale, Fx.MaxLifetime);
             }
         }
 

@@ -246,7 +246,7 @@ namespace NotRaces
                 // Only a clear upward launch counts as a jump, so walking off a ledge makes no
                 // jump sound.
                 if (m_wasGrounded && !onGround && velocity.y > 2.5f)
-                    Fx.Play(Info.Jump, Root.transform.position, Root.transform.rotation, null, 1f, 12f);
+                    Fx.Play(Info.Jump, Root.transform.position, Root.transform.rotation, null, 1f, Fx.MaxLifetime);
                 // A landing sound needs at least 0.45 s in the air, so small bumps on uneven
                 // ground stay quiet.
                 if (!m_wasGrounded && onGround && m_airTime > 0.45f)
@@ -262,7 +262,7 @@ namespace NotRaces
             {
                 m_idleTimer = 0f;
                 if (UnityEngine.Random.value < Mathf.Max(0.4f, Info.IdleChance))
-                    Fx.Play(Info.Idle, HeadPos, Root.transform.rotation, Root.transform, 1f, 12f);
+                    Fx.Play(Info.Idle, HeadPos, Root.transform.rotation, Root.transform, 1f, Fx.MaxLifetime);
             }
 
             float health = player.GetHealth();
@@ -271,7 +271,7 @@ namespace NotRaces
             if (m_lastHealth >= 0f && health < m_lastHealth - 0.5f && Time.time - m_lastHurt > 0.35f)
             {
                 m_lastHurt = Time.time;
-                Fx.Play(Info.Hit, HeadPos, Root.transform.rotation, null, 1f, 12f);
+                Fx.Play(Info.Hit, HeadPos, Root.transform.rotation, null, 1f, Fx.MaxLifetime);
             }
             m_lastHealth = health;
         }
@@ -312,7 +312,7 @@ namespace NotRaces
             if (se == null && land) se = BestStep(FootStep.MotionType.Run);
             if (se == null || se.m_effectPrefabs == null) return;
             foreach (GameObject p in se.m_effectPrefabs)
-                if (p != null) Fx.Spawn(p, pos, Quaternion.identity, null, 1f, 12f);
+                if (p != null) Fx.Spawn(p, pos, Quaternion.identity, null, 1f, Fx.MaxLifetime);
         }
 
         private FootStep.StepEffect BestStep(FootStep.MotionType motion)
@@ -346,7 +346,7 @@ namespace NotRaces
             if (go == null) return;
             Transform spot = !string.IsNullOrEmpty(e.stringParameter) ? Utils.FindChild(Model.transform, e.stringParameter) : null;
             if (spot == null) spot = Model.transform;
-            Fx.Spawn(go, spot.position, spot.rotation, null, Form.Scale, 12f);
+            Fx.Spawn(go, spot.position, spot.rotation, null, Form.Scale, Fx.MaxLifetime);
         }
 
         internal void OnAttachEvent(AnimationEvent e)
@@ -356,7 +356,7 @@ namespace NotRaces
             if (go == null || string.IsNullOrEmpty(e.stringParameter)) return;
             Transform spot = Utils.FindChild(Model.transform, e.stringParameter);
             if (spot == null) return;
-            GameObject fx = Fx.Spawn(go, spot.position, spot.rotation, null, 1f, 12f);
+            GameObject fx = Fx.Spawn(go, spot.position, spot.rotation, null, 1f, Fx.MaxLifetime);
             if (fx == null) return;
             fx.transform.SetParent(spot, false);
             fx.transform.localPosition = Vector3.zero;

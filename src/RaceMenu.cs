@@ -248,8 +248,8 @@ namespace NotRaces
             s_font = FindFont();
             s_texWindow = Tex(Hex("#17120d", 0.96f));
             s_texPanel = Tex(Hex("#0f0c09", 0.75f));
-            s_texBorder = Tex(Hex("#d8a657", 0.9f));
-            s_texLine = Tex(Hex("#d8a657", 0.35f));
+            s_texBorder = Tex(Hex(Gold, 0.9f));
+            s_texLine = Tex(Hex(Gold, 0.35f));
             s_texButton = Tex(Hex("#2a2118", 0.95f));
             s_texButtonHover = Tex(Hex("#3b2e20", 0.95f));
             s_texButtonActive = Tex(Hex("#4d3b26", 0.95f));
