@@ -49,8 +49,7 @@ namespace NotRaces
         {
             if (string.IsNullOrEmpty(key)) return;
             key = key.Trim().ToLowerInvariant();
-            // Keeps only the part before the first space, e.g. "defeated_bonemass 123" ->
-            // "defeated_bonemass".
+            // Keeps only the part before the first space.
             int space = key.IndexOf(' ');
             if (space > 0) key = key.Substring(0, space);
             if (key.Length > 0) s_keys.Add(key);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 
 namespace NotRaces
@@ -571,7 +570,7 @@ namespace NotRaces
 
     public static class Races
     {
-        // Index = RaceId: Human, Werewolf, Dragonborn, Trollkin, Loxkin.
+        // In RaceId order (Get finds a race by Id): Human, Werewolf, Dragonborn, Trollkin, Loxkin.
         public static readonly RaceDef[] All =
         {
             new RaceDef
