@@ -221,7 +221,7 @@ namespace NotRaces
         private static readonly Dictionary<string, EffectList> s_powers = new Dictionary<string, EffectList>();
         private static readonly HashSet<string> s_logged = new HashSet<string>();
 
-        private static EffectList Gp(string name)
+        private static EffectList GetPower(string name)
         {
             EffectList cached;
             if (s_powers.TryGetValue(name, out cached))
@@ -257,7 +257,7 @@ namespace NotRaces
             if (form != null)
                 foreach (string name in form.PowerEffects)
                 {
-                    EffectList candidate = Gp(name);
+                    EffectList candidate = GetPower(name);
                     if (Fx.HasEffects(candidate))
                     {
                         list = candidate;
@@ -268,7 +268,7 @@ namespace NotRaces
             if (list == null)
                 foreach (string name in s_allPowers)
                 {
-                    EffectList candidate = Gp(name);
+                    EffectList candidate = GetPower(name);
                     if (Fx.HasEffects(candidate))
                     {
                         list = candidate;
