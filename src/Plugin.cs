@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
 
 namespace NotRaces
 {
@@ -52,7 +51,7 @@ namespace NotRaces
         private void Awake()
         {
             Instance = this;
-            Log = base.Logger;
+            Log = Logger;
 
             MorphKey = Config.Bind("1 - Controls", "Morph key", KeyCode.G,
                 "Tap: transform / turn back. Hold: switch to your next beast form.");

@@ -163,7 +163,4 @@ namespace BepInEx.Logging
 
         void Write(string level, object data) { System.Console.WriteLine("[" + level + ":" + SourceName + "] " + data); }
     }
-
-    // Named by src/Plugin.cs's using alias; src calls no member of it.
-    public static class Logger { }
 }
