@@ -1,8 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
 namespace NotRaces
 {
     public enum RaceId
